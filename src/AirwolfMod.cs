@@ -237,8 +237,7 @@ public class AirwolfMod : Script
         if (e.KeyCode == Keys.D5 && menuVisible)
         {
             // Checks every ped the world returns, not only those near the player.
-            var pedsNearby = new List<Ped>(World.GetAllPeds());
-            foreach (var ped in pedsNearby)
+            foreach (var ped in World.GetAllPeds())
             {
                 if (ped.IsInCombatAgainst(Game.Player.Character))
                 {
