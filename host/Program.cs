@@ -21,7 +21,6 @@ static class Program
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Ped player = Game.Player.Character;
             float[] numbers = words.Skip(1).Select(word => float.TryParse(word, out float number) ? number : float.NaN).ToArray();
-            Keys key;
             if (words.Length == 1 && words[0] == "vehicle")
             {
                 // Into the nearest vehicle within 10 units as its driver, or out of the one he sits in.
@@ -49,7 +48,7 @@ static class Program
                 World.Waypoint = new Vector3(numbers[0], numbers[1], numbers[2]);
             else if (words.Length == 2 && words[0] == "wanted" && numbers[0] % 1 == 0)
                 Game.Player.WantedLevel = (int)numbers[0];
-            else if (words.All(word => char.IsLetter(word[0]) && Enum.TryParse(word, true, out key)))
+            else if (words.All(word => char.IsLetter(word[0]) && Enum.TryParse(word, true, out Keys _)))
             {
                 foreach (string word in words)
                     script.Press((Keys)Enum.Parse(typeof(Keys), word, true));
