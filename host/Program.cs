@@ -48,6 +48,11 @@ static class Program
                 World.Waypoint = new Vector3(numbers[0], numbers[1], numbers[2]);
             else if (words.Length == 2 && words[0] == "wanted" && numbers[0] % 1 == 0)
                 Game.Player.WantedLevel = (int)numbers[0];
+            else if (line == "reload")
+            {
+                script.Abort();
+                script = new AirwolfMod();
+            }
             else if (words.All(word => char.IsLetter(word[0]) && Enum.TryParse(word, true, out Keys _)))
             {
                 foreach (string word in words)
@@ -62,5 +67,6 @@ static class Program
         }
         // Lets the sounds still queued on the thread pool start before the game closes.
         Thread.Sleep(500);
+        script.Abort();
     }
 }

@@ -20,6 +20,7 @@ public class AirwolfMod : Script
     private bool godMode = false;
     private bool turboArmed = false;
     private bool turboActive = false;
+    private float speedBeforeTurbo;
     private bool autoPilotActive = false;
     private bool attackModeActive = false;
     private bool menuVisible = false;
@@ -33,6 +34,8 @@ public class AirwolfMod : Script
 
     private List<Vehicle> enemyVehicles = new List<Vehicle>();
     private List<Blip> enemyBlips = new List<Blip>();
+    private Dictionary<Vehicle, int> enemyVanishTimes = new Dictionary<Vehicle, int>();
+    private List<string> tempFiles = new List<string>();
     private bool isMusicPlaying = false;
 
     public AirwolfMod()
@@ -40,6 +43,7 @@ public class AirwolfMod : Script
         Tick += OnTick;
         KeyDown += OnKeyDown;
         KeyUp += OnKeyUp;
+        Aborted += OnAborted;
 
         // Initialiser BASS
         if (!Bass.BASS_Init(-1, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero))
@@ -70,6 +74,8 @@ public class AirwolfMod : Script
         }
 
         string tempFile = Path.GetTempFileName();
+        tempFiles.Add(tempFile);
+        using (soundStream)
         using (FileStream fileStream = File.Create(tempFile))
         {
             soundStream.CopyTo(fileStream);
@@ -81,6 +87,17 @@ public class AirwolfMod : Script
             UI.Notify("Erreur : Impossible de charger le son " + resourceName);
         }
         return soundHandle;
+    }
+
+    private void OnAborted(object sender, EventArgs e)
+    {
+        // Freeing BASS closes the streams, so the temporary files can go and a reloaded script can
+        // initialise BASS again.
+        Bass.BASS_Free();
+        foreach (string tempFile in tempFiles)
+        {
+            File.Delete(tempFile);
+        }
     }
 
     private void OnTick(object sender, EventArgs e)
@@ -202,7 +219,7 @@ public class AirwolfMod : Script
         }
         else
         {
-            inputIndex = 0;
+            inputIndex = e.KeyCode == airwolfSequence[0] ? 1 : 0;
         }
 
         // Gestion des options de menu via touches 1-9, 0, Q
@@ -316,12 +333,14 @@ public class AirwolfMod : Script
             {
                 // Reads airwolf without a null check, so turbo must be armed only after an airwolf
                 // has been tracked.
+                speedBeforeTurbo = airwolf.Speed;
                 airwolf.Velocity = airwolf.ForwardVector * 400f;
                 PlaySound(turboSound);
+                turboSoundPlayed = true;
             }
             else
             {
-                airwolf.Velocity = airwolf.Velocity.Normalized * airwolf.Speed;
+                airwolf.Velocity = airwolf.Velocity.Normalized * speedBeforeTurbo;
             }
             UI.Notify(turboActive ? "Boost activé" : "Boost désactivé");
         }
@@ -471,9 +490,10 @@ public class AirwolfMod : Script
 
             if (!enemyVehicle.Exists())
             {
-                // This pause runs on the script thread, so the tick and key handling stop for two
-                // seconds per vanished vehicle.
-                Script.Wait(2000);
+                // The two seconds are counted in game time across ticks, so the script goes on meanwhile.
+                if (!enemyVanishTimes.ContainsKey(enemyVehicle)) enemyVanishTimes[enemyVehicle] = Game.GameTime;
+                if (Game.GameTime - enemyVanishTimes[enemyVehicle] < 2000) continue;
+                enemyVanishTimes.Remove(enemyVehicle);
 
                 if (enemyBlip != null && enemyBlip.Exists())
                 {

@@ -25,9 +25,21 @@ namespace Un4seen.Bass
         // Each channel by handle, and whether it is playing.
         private static readonly Dictionary<int, bool> channels = new Dictionary<int, bool>();
 
+        // False when already initialised, until BASS_Free.
         public static bool BASS_Init(int device, int freq, BASSInit flags, IntPtr win)
         {
+            if (initialised)
+                return false;
             initialised = true;
+            return true;
+        }
+
+        // Frees every stream.
+        public static bool BASS_Free()
+        {
+            lock (channels)
+                channels.Clear();
+            initialised = false;
             return true;
         }
 

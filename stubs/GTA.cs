@@ -16,6 +16,7 @@ namespace GTA
         public event EventHandler Tick;
         public event KeyEventHandler KeyDown;
         public event KeyEventHandler KeyUp;
+        public event EventHandler Aborted;
 
         public static void Wait(int ms)
         {
@@ -30,6 +31,12 @@ namespace GTA
             Tick?.Invoke(this, EventArgs.Empty);
             if (UI.Subtitle != shown)
                 World.Log("[sous-titre] " + (UI.Subtitle ?? "(aucun)"));
+        }
+
+        // Host side: the script unloaded, on a reload or as the game closes.
+        public void Abort()
+        {
+            Aborted?.Invoke(this, EventArgs.Empty);
         }
 
         // Host side: a key pressed and released.
@@ -58,6 +65,8 @@ namespace GTA
     public static class Game
     {
         public static Player Player { get; } = new Player();
+        // The game's clock in milliseconds; here it runs in real time.
+        public static int GameTime => Environment.TickCount;
     }
 
     public class Player

@@ -13,7 +13,7 @@ using static System.Windows.Forms.Keys;
 // The stand-in world is one per process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class AirwolfModTests
+public class AirwolfModTests : IDisposable
 {
     private readonly StringWriter output = new StringWriter();
     private readonly AirwolfMod script;
@@ -25,6 +25,8 @@ public class AirwolfModTests
         World.Models.Add(new Model("airwolf").Hash);
         script = new AirwolfMod();
     }
+
+    public void Dispose() => script.Abort();
 
     private static Ped Player => Game.Player.Character;
 
@@ -270,6 +272,8 @@ public class AirwolfModTests
         Press(D8);
         Vehicle heli = World.Entities.OfType<Vehicle>().Last();
         heli.Delete();
+        Press();
+        Thread.Sleep(2000);
         Press();
         Assert.Empty(World.Blips);
         // The vanished helicopter is dropped from both lists, so the next enemy's blip is still its own.
